@@ -1,0 +1,2 @@
+using ObriVan.Components.Layout;
+using ObriVan.Services;
