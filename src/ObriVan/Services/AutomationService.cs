@@ -8,7 +8,7 @@ namespace ObriVan.Services;
 /// Drives a headless browser through the chart form and crops three PNG regions from the result;
 /// each call launches and disposes its own browser.
 /// </summary>
-public class AutomationService
+public class AutomationService(IConfiguration configuration)
 {
     /// <summary>
     /// Returns three data-URI previews followed by the matching raw PNG bytes, in the same order as
@@ -33,8 +33,8 @@ public class AutomationService
                 customBrowserPath = null;
         }
 
-        // Fixed debugging port and profile directory mean two concurrent calls on one host can
-        // collide.
+        // Each launch gets its own debugging pipe and temporary profile, so concurrent calls on one
+        // host do not collide.
         var options = new LaunchOptions
         {
             ExecutablePath = customBrowserPath,
@@ -45,14 +45,15 @@ public class AutomationService
                 "--disable-dev-shm-usage",
                 "--disable-gpu",
                 "--disable-software-rasterizer",
-                "--remote-debugging-port=9222",
-                "--disable-features=VisualizeOverdraw",
-                "--user-data-dir=/tmp/chromium-profile"
+                "--disable-features=VisualizeOverdraw"
             }
         };
-        var fetcher = new BrowserFetcher();
-        // Runs on every call so a bundled browser exists when no system executable was found.
-        await fetcher.DownloadAsync();
+        // Downloads a bundled browser only when no system executable was found.
+        if (string.IsNullOrEmpty(customBrowserPath))
+        {
+            var fetcher = new BrowserFetcher();
+            await fetcher.DownloadAsync();
+        }
 
         await using var browser = await Puppeteer.LaunchAsync(options);
         await using var page = await browser.NewPageAsync();
@@ -60,7 +61,7 @@ public class AutomationService
         // The tall viewport keeps the crop regions below inside the rendered area; a shorter
         // height would cut them off.
         await page.SetViewportAsync(new ViewPortOptions { Width = 1200, Height = 2500 });
-        await page.GoToAsync("https://mymetaphysics.org/tools/plot-qmdj");
+        await page.GoToAsync(configuration["ChartSiteUrl"]);
 
         // -------------------------------------------------------
         // STEP 1: LOCATE THE IFRAME
