@@ -17,6 +17,7 @@ public sealed class ChartSiteFixture : IAsyncLifetime
     public string ChartSiteUrl { get; private set; }
     public string AppUrl { get; private set; }
     public IBrowser Browser { get; private set; }
+    public IServiceProvider Services => factory.Services;
 
     public async Task InitializeAsync()
     {
@@ -39,7 +40,6 @@ public sealed class ChartSiteFixture : IAsyncLifetime
         factory.UseKestrel(0);
         factory.StartServer();
         AppUrl = factory.ClientOptions.BaseAddress.ToString();
-        Console.WriteLine("APP " + AppUrl);
 
         Environment.SetEnvironmentVariable("PUPPETEER_EXECUTABLE_PATH", "/usr/bin/chromium");
         Environment.SetEnvironmentVariable("PUPPETEER_DANGEROUS_NO_SANDBOX", "true");

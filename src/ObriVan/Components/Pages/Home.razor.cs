@@ -2404,18 +2404,17 @@ public class Home : ComponentBase
                     if (!IsPushOutGrave6Yi && !IsPushOutGrave6Bing && !IsPushOutGrave6Wu && isGrave4XinStruck  && !(palaceSecretStem[4] == 4 && !isGrave4XinSameSecret) 
                                                                       && !(TianQinSecretStem == 4 && resultPalaces[4].isTianQing && !isGrave4XinSameSecretTQ))
                         IsPushOutGrave4Xin = true;
-                    // From here on, the chain tests isGrave4XinStruck rather than
-                    // IsPushOutGrave4Xin. A struck Xin that was not pushed out therefore still
-                    // blocks every later candidate.
-                    if (!IsPushOutGrave6Yi && !IsPushOutGrave6Bing && !IsPushOutGrave6Wu && !isGrave4XinStruck 
+                    // Each later step tests the push-out flags before it, so a struck Xin that was
+                    // not pushed out (a secret stem only) blocks no later candidate.
+                    if (!IsPushOutGrave6Yi && !IsPushOutGrave6Bing && !IsPushOutGrave6Wu && !IsPushOutGrave4Xin 
                                            && isGrave4RenStruck  && !(palaceSecretStem[4] == 5 && !isGrave4RenSameSecret) 
                                                                  && !(TianQinSecretStem == 5 && resultPalaces[4].isTianQing && !isGrave4RenSameSecretTQ))
                         IsPushOutGrave4Ren = true;
-                    if (!IsPushOutGrave6Yi && !IsPushOutGrave6Bing && !IsPushOutGrave6Wu && !isGrave4XinStruck && !isGrave4RenStruck 
+                    if (!IsPushOutGrave6Yi && !IsPushOutGrave6Bing && !IsPushOutGrave6Wu && !IsPushOutGrave4Xin && !IsPushOutGrave4Ren 
                                            && isPunish4RenStruck  && !(palaceSecretStem[4] == 5 && !isPunish4RenSameSecret) 
                                                                   && !(TianQinSecretStem == 5 && resultPalaces[4].isTianQing && !isPunish4RenSameSecretTQ))
                         IsPushOutPunish4Ren = true;
-                    if (!IsPushOutGrave6Yi && !IsPushOutGrave6Bing && !IsPushOutGrave6Wu && !isGrave4XinStruck && !isGrave4RenStruck && !isPunish4RenStruck 
+                    if (!IsPushOutGrave6Yi && !IsPushOutGrave6Bing && !IsPushOutGrave6Wu && !IsPushOutGrave4Xin && !IsPushOutGrave4Ren && !IsPushOutPunish4Ren 
                                            && isPunish4GuiStruck  && !(palaceSecretStem[4] == 6 && !isPunish4GuiSameSecret) 
                                                                   && !(TianQinSecretStem == 6 && resultPalaces[4].isTianQing && !isPunish4GuiSameSecretTQ))
                         IsPushOutPunish4Gui = true;
@@ -2436,17 +2435,17 @@ public class Home : ComponentBase
                     if (!IsPushOutGrave8Ding && !IsPushOutGrave8Ji && !IsPushOutGrave8Geng && isPunish8GengStruck  && !(palaceSecretStem[8] == 3 && !isPunish8GengSameSecret) 
                                                                                            && !(TianQinSecretStem == 3 && resultPalaces[8].isTianQing && !isPunish8GengSameSecretTQ))
                         IsPushOutPunish8Geng = true;
-                    // From here on, the chain tests isPunish8GengStruck, the struck flag, rather
-                    // than the push-out flag.
-                    if (!IsPushOutGrave8Ding && !IsPushOutGrave8Ji && !IsPushOutGrave8Geng && !isPunish8GengStruck 
+                    // From here on, the chain tests IsPushOutPunish8Geng, the push-out flag, as
+                    // case 8 does.
+                    if (!IsPushOutGrave8Ding && !IsPushOutGrave8Ji && !IsPushOutGrave8Geng && !IsPushOutPunish8Geng 
                                              && isGrave2YiStruck  && !(palaceSecretStem[2] == 9 && !isGrave2YiSameSecret) 
                                                                   && !(TianQinSecretStem == 9 && resultPalaces[2].isTianQing && !isGrave2YiSameSecretTQ))
                         IsPushOutGrave2Yi = true;
-                    if (!IsPushOutGrave8Ding && !IsPushOutGrave8Ji && !IsPushOutGrave8Geng && !isPunish8GengStruck && !IsPushOutGrave2Yi 
+                    if (!IsPushOutGrave8Ding && !IsPushOutGrave8Ji && !IsPushOutGrave8Geng && !IsPushOutPunish8Geng && !IsPushOutGrave2Yi 
                                              && isGrave2GuiStruck  && !(palaceSecretStem[2] == 6 && !isGrave2GuiSameSecret) 
                                                                    && !(TianQinSecretStem == 6 && resultPalaces[2].isTianQing && !isGrave2GuiSameSecretTQ))
                         IsPushOutGrave2Gui = true;
-                    if (!IsPushOutGrave8Ding && !IsPushOutGrave8Ji && !IsPushOutGrave8Geng && !isPunish8GengStruck && !IsPushOutGrave2Yi && !IsPushOutGrave2Gui 
+                    if (!IsPushOutGrave8Ding && !IsPushOutGrave8Ji && !IsPushOutGrave8Geng && !IsPushOutPunish8Geng && !IsPushOutGrave2Yi && !IsPushOutGrave2Gui 
                                              && isPunish2JiStruck  && !(palaceSecretStem[2] == 2 && !isPunish2JiSameSecret) 
                                                                    && !(TianQinSecretStem == 2 && resultPalaces[2].isTianQing && !isPunish2JiSameSecretTQ))
                         IsPushOutPunish2Ji = true;
@@ -2587,8 +2586,8 @@ public class Home : ComponentBase
                     else
                         lblTQStemMsg1 += "日干 ";
                 }
-                // When the stem is not the hour stem, the Jia-hour fallback always appends to the
-                // upper-stem message, even when isTianQin is set.
+                // When the stem is not the hour stem, the Jia-hour fallback appends to the same
+                // message as the other tags: Tian Qin's when isTianQin is set.
                 if (upperstem == baziParams.hourUpper)
                 {
                     if (!isTianQin)
@@ -2596,9 +2595,13 @@ public class Home : ComponentBase
                     else
                         lblTQStemMsg1 += "时干 ";
                 }
-                else 
+                else if (!isTianQin)
                 {
                     lblUpperStemMsg1 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
+                }
+                else
+                {
+                    lblTQStemMsg1 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
                 }
                 break;
             case 2:
@@ -2630,9 +2633,13 @@ public class Home : ComponentBase
                     else
                         lblTQStemMsg2 += "时干 ";
                 }
-                else
+                else if (!isTianQin)
                 {
                     lblUpperStemMsg2 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
+                }
+                else
+                {
+                    lblTQStemMsg2 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
                 }
                 break;
             case 3:
@@ -2664,9 +2671,13 @@ public class Home : ComponentBase
                     else
                         lblTQStemMsg3 += "时干 ";
                 }
-                else
+                else if (!isTianQin)
                 {
                     lblUpperStemMsg3 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
+                }
+                else
+                {
+                    lblTQStemMsg3 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
                 }
                 break;
             case 4:
@@ -2698,9 +2709,13 @@ public class Home : ComponentBase
                     else
                         lblTQStemMsg4 += "时干 ";
                 }
-                else
+                else if (!isTianQin)
                 {
                     lblUpperStemMsg4 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
+                }
+                else
+                {
+                    lblTQStemMsg4 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
                 }
                 
                 break;
@@ -2733,9 +2748,13 @@ public class Home : ComponentBase
                     else
                         lblTQStemMsg6 += "时干 ";
                 }
-                else
+                else if (!isTianQin)
                 {
                     lblUpperStemMsg6 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
+                }
+                else
+                {
+                    lblTQStemMsg6 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
                 }
                 
                 break;
@@ -2768,9 +2787,13 @@ public class Home : ComponentBase
                     else
                         lblTQStemMsg7 += "时干 ";
                 }
-                else
+                else if (!isTianQin)
                 {
                     lblUpperStemMsg7 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
+                }
+                else
+                {
+                    lblTQStemMsg7 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
                 }
                 
                 break;
@@ -2803,9 +2826,13 @@ public class Home : ComponentBase
                     else
                         lblTQStemMsg8 += "时干 ";
                 }
-                else
+                else if (!isTianQin)
                 {
                     lblUpperStemMsg8 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
+                }
+                else
+                {
+                    lblTQStemMsg8 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
                 }
                 
                 break;
@@ -2838,9 +2865,13 @@ public class Home : ComponentBase
                     else
                         lblTQStemMsg9 += "时干 ";
                 }
-                else
+                else if (!isTianQin)
                 {
                     lblUpperStemMsg9 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
+                }
+                else
+                {
+                    lblTQStemMsg9 += DisplayHourStemBaziParam(baziParams.hourUpper, baziParams.hourLower, upperstem);
                 }
 
                 break;
