@@ -1,6 +1,6 @@
 // Stand-in for the external chart site, for local runs and tests.
 // Pure chart computation (rotating plate, split-term ju), following the rules in
-// /work/shared/chart-site.md, "The chart". computeChart(y, m, d, h, min, zone) returns null
+// shared/chart-site.md, "The chart". computeChart(y, m, d, h, min, zone) returns null
 // for an impossible date, otherwise a plain object describing the chart.
 const { Solar } = require('lunar-javascript');
 

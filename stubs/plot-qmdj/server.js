@@ -3,7 +3,7 @@
 //   GET /tools/plot-qmdj            outer page holding iframe#blockrandom
 //   GET /tools/plot-qmdj/frame      the form; with ?year=&month=&day=&hour=&min=&zone= also the chart
 //   GET /tools/plot-qmdj/templates  stems and branches for cutting recognition templates
-// Layout (see /work/shared/chart-site.md): every position below is relative to the frame's
+// Layout (see shared/chart-site.md): every position below is relative to the frame's
 // <body> (margin 0, height 1690 so it is non-empty and fits the 1700 px iframe unscrolled).
 // table[width='860px'] has its left edge at L = 20, top 390, height 1290;
 //   bazi box      (20, 400)  470 x 234

@@ -4,9 +4,6 @@ namespace Emgu.CV.OCR;
 /// <summary>Which recogniser tesseract runs (its --oem value).</summary>
 public enum OcrEngineMode
 {
-    TesseractOnly = 0,
-    LstmOnly = 1,
-    TesseractLstmCombined = 2,
     /// <summary>Whatever the language data supports.</summary>
     Default = 3,
 }
@@ -14,9 +11,7 @@ public enum OcrEngineMode
 /// <summary>How tesseract splits the image into text (its --psm value).</summary>
 public enum PageSegMode
 {
-    Auto = 3,
+    /// <summary>tesseract's own default.</summary>
     SingleBlock = 6,
     SingleLine = 7,
-    SingleWord = 8,
-    SingleChar = 10,
 }
