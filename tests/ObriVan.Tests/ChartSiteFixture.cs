@@ -37,7 +37,7 @@ public sealed class ChartSiteFixture : IAsyncLifetime
         }
 
         factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("ChartSiteUrl", ChartSiteUrl));
-        factory.UseKestrel(0);
+        factory.UseKestrel(options => options.Listen(IPAddress.Loopback, 0));
         factory.StartServer();
         AppUrl = factory.ClientOptions.BaseAddress.ToString();
 
