@@ -93,9 +93,11 @@ public class PlotChartTests(ChartSiteFixture site)
         string[] marks = ["255,513", "256,313", "256,111", "437,111", "617,112", "617,313", "438,513", "617,513"];
         var guiChou = await OverlayAsync(2026, 2, 8, 9);  // 癸丑 day: void 寅卯, palaces 8 and 3
         var xinChou = await OverlayAsync(2026, 1, 27, 4); // 辛丑 day: void 辰巳, palace 4
+        var jiaZi = await OverlayAsync(2026, 4, 20, 15);  // 甲子 day: void 戌亥, palace 6
 
         Assert.Equal(["255,513", "256,313"], marks.Where(guiChou.ContainsKey));
         Assert.Equal(["256,111"], marks.Where(xinChou.ContainsKey));
+        Assert.Equal(["617,513"], marks.Where(jiaZi.ContainsKey));
     }
 
     // Secret stems of 2026-02-08 09:00 walk from the duty door's palace 7 with the hour stem 丁:

@@ -308,6 +308,8 @@ public class Home : ComponentBase
     /// stems.
     /// </summary>
     public BaziParameters baziParams;
+    /// <summary>The day stem as calcBazi matched it, before the substitution for stem 1.</summary>
+    private int dayStem;
     /// <summary>
     /// These values are derived during a run and reset to 0 at its start. TianQinSecretStem is set
     /// in DisplaySecretStems and read by every grave and punishment check after it.
@@ -1323,8 +1325,8 @@ public class Home : ComponentBase
 
         baziParams.dayUpper = TG;
         // The day stem is kept as matched, before any substitution for stem 1. The hour-pattern
-        // switch below compares against this raw value.
-        var dayStem = TG;
+        // switch below and the day-void switch in calcQMDJ compare against this raw value.
+        dayStem = TG;
         DZ = 0;
         imageBazi.ROI = BaziDayLowerPalace;
         Prob = 0.0;
@@ -2056,8 +2058,9 @@ public class Home : ComponentBase
         // Check Month (일진)
         displayPalaceStrength(baziParams.monthLower);
 
-        // Check for horse empty
-        var diff = baziParams.dayUpper - baziParams.dayLower;
+        // Check for horse empty. The day void comes from the day pillar as read, so a 甲 day is
+        // not taken for the stem that hides it.
+        var diff = dayStem - baziParams.dayLower;
         switch (diff)
         {
             case 0:
