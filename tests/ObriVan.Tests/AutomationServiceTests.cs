@@ -16,7 +16,7 @@ public class AutomationServiceTests(ChartSiteFixture site)
 
         byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G'];
         foreach (var chart in charts)
-            Assert.All(new[] { chart.QmdjBytes, chart.BaziBytes, chart.CombinedBytes }, bytes => Assert.Equal(png, bytes[..4]));
+            Assert.All(new[] { chart.QmdjBytes, chart.BaziBytes, chart.DetailsBytes }, bytes => Assert.Equal(png, bytes[..4]));
         Assert.NotEqual(charts[0].QmdjBytes, charts[1].QmdjBytes);
     }
 }

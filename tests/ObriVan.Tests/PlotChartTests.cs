@@ -199,6 +199,7 @@ public class PlotChartTests(ChartSiteFixture site)
 
         Assert.Empty(failed);
         Assert.Empty(await page.QuerySelectorAllAsync("img[src^='data:']"));
+        Assert.StartsWith("Error generating chart: ", await page.EvaluateExpressionAsync<string>("document.querySelector('.alert-danger')?.textContent ?? ''"));
         var labels = await PlotAsync(page, 2026, 2, 8, 9, 0);
         Assert.Equal("胎", labels["442,208"]);
     }

@@ -14,7 +14,7 @@ public class AutomationService(IConfiguration configuration)
     /// Returns three data-URI previews followed by the matching raw PNG bytes, in the same order as
     /// the three crops taken below.
     /// </summary>
-    public async Task<(string QmdjPreview, string BaziPreview, string FullReport, byte[] QmdjBytes, byte[] BaziBytes, byte[] CombinedBytes)> AutoGenerateChart(int year, int month, int day, int hour, int minute, int zone)
+    public async Task<(string QmdjPreview, string BaziPreview, string DetailsPreview, byte[] QmdjBytes, byte[] BaziBytes, byte[] DetailsBytes)> AutoGenerateChart(int year, int month, int day, int hour, int minute, int zone)
     {
         string customBrowserPath = "";
         // On Linux with neither path present, or on other platforms, the path stays null or empty
@@ -117,17 +117,17 @@ public class AutomationService(IConfiguration configuration)
             decimal qmdjW = 538;
             decimal qmdjH = 600;
 
-            decimal qmdjDetailsBox = dims.GetProperty("x").GetDecimal();
-            decimal qmdjDetailsY = 400;
-            decimal qmdjDetailsW = 470;
-            decimal qmdjDetailsH = 234;
+            decimal baziX = dims.GetProperty("x").GetDecimal();
+            decimal baziY = 400;
+            decimal baziW = 470;
+            decimal baziH = 234;
 
-            // The second chart sits 548 px right of the table edge, just past the 538 px wide
+            // The details box sits 548 px right of the table edge, just past the 538 px wide
             // first crop.
-            decimal baziX = dims.GetProperty("x").GetDecimal() + 548;
-            decimal baziY = 664;
-            decimal baziW = 294;
-            decimal baziH = 503;
+            decimal detailsX = dims.GetProperty("x").GetDecimal() + 548;
+            decimal detailsY = 664;
+            decimal detailsW = 294;
+            decimal detailsH = 503;
 
             var cropOptionsQMDJ = new ElementScreenshotOptions
             {
@@ -137,18 +137,6 @@ public class AutomationService(IConfiguration configuration)
                     Y = qmdjY,
                     Width = qmdjW,
                     Height = qmdjH
-                },
-                Type = ScreenshotType.Png
-            };
-
-            var cropOptionsDetails = new ElementScreenshotOptions
-            {
-                Clip = new PuppeteerSharp.Media.Clip
-                {
-                    X = qmdjDetailsBox,
-                    Y = qmdjDetailsY,
-                    Width = qmdjDetailsW,
-                    Height = qmdjDetailsH
                 },
                 Type = ScreenshotType.Png
             };
@@ -165,17 +153,27 @@ public class AutomationService(IConfiguration configuration)
                 Type = ScreenshotType.Png
             };
 
-            // The tuple labels do not match the crops: the second slot holds the details region
-            // and the third holds the region 548 px to the right.
+            var cropOptionsDetails = new ElementScreenshotOptions
+            {
+                Clip = new PuppeteerSharp.Media.Clip
+                {
+                    X = detailsX,
+                    Y = detailsY,
+                    Width = detailsW,
+                    Height = detailsH
+                },
+                Type = ScreenshotType.Png
+            };
+
             var bytesQMDJ = await frameBody.ScreenshotDataAsync(cropOptionsQMDJ);
-            var bytesBazi = await frameBody.ScreenshotDataAsync(cropOptionsDetails);
-            var bytesFull = await frameBody.ScreenshotDataAsync(cropOptionsBazi);
+            var bytesBazi = await frameBody.ScreenshotDataAsync(cropOptionsBazi);
+            var bytesDetails = await frameBody.ScreenshotDataAsync(cropOptionsDetails);
 
             string base64QMDJ = "data:image/png;base64," + Convert.ToBase64String(bytesQMDJ);
             string base64Bazi = "data:image/png;base64," + Convert.ToBase64String(bytesBazi);
-            string base64Full = "data:image/png;base64," + Convert.ToBase64String(bytesFull);
+            string base64Details = "data:image/png;base64," + Convert.ToBase64String(bytesDetails);
 
-            return (base64QMDJ, base64Bazi, base64Full, bytesQMDJ, bytesBazi, bytesFull);
+            return (base64QMDJ, base64Bazi, base64Details, bytesQMDJ, bytesBazi, bytesDetails);
         }
         else
         {

@@ -1132,9 +1132,12 @@ public class Home : ComponentBase
 
             // The image matching and OCR run on a pool thread so they do not hold the circuit's
             // synchronisation context. The fields they set are rendered once the handler returns.
+            // A bazi or details image that cannot be read leaves its message in ErrorMessage, and
+            // calcQMDJ is then not run on pillars or a duty door from an earlier run.
             await Task.Run(() => { 
                 calcBazi(byteBazi);
                 calcZhiShiMen(byteDetailsBazi);
+                if (!string.IsNullOrEmpty(ErrorMessage)) return;
                 calcQMDJ(byteQMDJ); 
             });
         }
@@ -1142,8 +1145,10 @@ public class Home : ComponentBase
         {
             // Handle unexpected errors
             Console.WriteLine("Error generating chart: " + ex.Message);
-            // Only the two image sources are cleared here. detailsBazi and the markers keep
-            // whatever state they had when the exception was thrown.
+            // The images and markers of a run that failed part way are all cleared, and the error
+            // is shown on the page.
+            resetLabels();
+            ErrorMessage = "Error generating chart: " + ex.Message;
             chartQMDJ = "";
             chartBazi = "";
         }
@@ -1262,7 +1267,8 @@ public class Home : ComponentBase
         }
         
         // A best score under 0.9 means no stem was recognised with enough confidence. The method
-        // stops here, so the remaining pillars keep the values they had before.
+        // stops here, so the remaining pillars keep the values they had before; GenerateAutomated
+        // then skips calcQMDJ.
         if (Prob < 0.9)
         {
             ErrorMessage = "Bad bazi image.";
@@ -1505,7 +1511,8 @@ public class Home : ComponentBase
 
    /// <summary>
    /// Reads the name of the duty door from the details image with OCR. ZhiShiDoor gets a door index
-   /// from 1 to 9, never 5, or stays 0 when no name matches.
+   /// from 1 to 9, never 5, or stays 0 when no name matches; ErrorMessage is then set, because
+   /// DisplaySecretStems cannot start its walk without the duty door.
    /// </summary>
    private void calcZhiShiMen(byte[] detailsChart)
    {
@@ -1564,6 +1571,10 @@ public class Home : ComponentBase
             {
                 ZhiShiDoor = 9;
             } 
+            else
+            {
+                ErrorMessage = "Bad details image.";
+            }
         }
     }
 
@@ -1925,7 +1936,7 @@ public class Home : ComponentBase
                 for (int j = 1; j <= 10; j++)
                 {
                     // Perform Match
-                    var imageTG = TianGanHr[j].Resize(0.4f, Inter.Cubic);
+                    using var imageTG = TianGanHr[j].Resize(0.4f, Inter.Cubic);
                     using (var resizedIcon = new Mat()) 
                     {
                         // The ROI is set again inside the loop. This is the only ROI the Tian Qin
@@ -1965,7 +1976,7 @@ public class Home : ComponentBase
             for (int j = 1; j <= 10; j++)
             {
                 // Perform Match
-                var imageTG = TianGanHr[j].Resize(0.4f, Inter.Cubic);
+                using var imageTG = TianGanHr[j].Resize(0.4f, Inter.Cubic);
                 using (var resizedIcon = new Mat()) 
                 {
                     CvInvoke.MatchTemplate(imageGQM, imageTG, resizedIcon, TemplateMatchingType.CcoeffNormed);
@@ -1995,7 +2006,7 @@ public class Home : ComponentBase
             for (int j = 1; j <= 10; j++)
             {
                 // Perform Match
-                var imageTG = TianGanHr[j].Resize(0.4f, Inter.Cubic);
+                using var imageTG = TianGanHr[j].Resize(0.4f, Inter.Cubic);
                 using (var resizedIcon = new Mat()) 
                 {
                     CvInvoke.MatchTemplate(imageGQM, imageTG, resizedIcon, TemplateMatchingType.CcoeffNormed);
