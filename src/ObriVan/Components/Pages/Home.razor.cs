@@ -1149,8 +1149,6 @@ public class Home : ComponentBase
             // is shown on the page.
             resetLabels();
             ErrorMessage = "Error generating chart: " + ex.Message;
-            chartQMDJ = "";
-            chartBazi = "";
         }
         finally {
             // Runs on success and on failure, so the spinner is always removed when the handler
