@@ -2115,26 +2115,27 @@ public class Home : ComponentBase
         || (TianQinSecretStem == 5 && resultPalaces[4].isTianQing))
         {
             isGrave4Struck = true;
-            // bTemstps is set when the stem is visible. bSecstps is set when it arrives only
-            // through a secret stem. SameSecret is set when both hold, and the push-out rules use
-            // it to tell a visible stem from a secret-only one.
-            var bTemstps = resultPalaces[4].stemUpper == 8
+            // isVisibleStem is set when the stem is visible. isSecretStem is set when it arrives
+            // through a secret stem, and isTianQinSecretStem when that is Tian Qin's secret stem.
+            // SameSecret is set when both hold, and the push-out rules use it to tell a visible
+            // stem from a secret-only one.
+            var isVisibleStem = resultPalaces[4].stemUpper == 8
                             || resultPalaces[4].stemLower == 8
                             || resultPalaces[4].tianQingStem == 8;
-            var bPalstps = TianQinSecretStem == 4 ? resultPalaces[4].isTianQing : false;
-            var bSecstps = palaceSecretStem[4] == 4 | bPalstps;
-            isGrave4XinStruck = bTemstps | bSecstps;
-            isGrave4XinSameSecret = bTemstps & bSecstps;
-            isGrave4XinSameSecretTQ = bTemstps & bPalstps;
-            bTemstps = resultPalaces[4].stemUpper == 9
+            var isTianQinSecretStem = TianQinSecretStem == 4 ? resultPalaces[4].isTianQing : false;
+            var isSecretStem = palaceSecretStem[4] == 4 | isTianQinSecretStem;
+            isGrave4XinStruck = isVisibleStem | isSecretStem;
+            isGrave4XinSameSecret = isVisibleStem & isSecretStem;
+            isGrave4XinSameSecretTQ = isVisibleStem & isTianQinSecretStem;
+            isVisibleStem = resultPalaces[4].stemUpper == 9
                             || resultPalaces[4].stemLower == 9 
                             || resultPalaces[4].tianQingStem == 9;
-            bPalstps = TianQinSecretStem == 5 ? resultPalaces[4].isTianQing : false;
-            bSecstps = (palaceSecretStem[4] == 5 
-            | bPalstps);
-            isGrave4RenStruck = bTemstps | bSecstps;
-            isGrave4RenSameSecret = bTemstps & bSecstps;
-            isGrave4RenSameSecretTQ = bTemstps & bPalstps;
+            isTianQinSecretStem = TianQinSecretStem == 5 ? resultPalaces[4].isTianQing : false;
+            isSecretStem = (palaceSecretStem[4] == 5 
+            | isTianQinSecretStem);
+            isGrave4RenStruck = isVisibleStem | isSecretStem;
+            isGrave4RenSameSecret = isVisibleStem & isSecretStem;
+            isGrave4RenSameSecretTQ = isVisibleStem & isTianQinSecretStem;
         }
         
         if (resultPalaces[8].stemUpper == 4   // 丁
@@ -2154,32 +2155,32 @@ public class Home : ComponentBase
         || (TianQinSecretStem == 3 && resultPalaces[8].isTianQing))
         {
             isGrave8Struck = true;
-            var bTemstps = resultPalaces[8].stemUpper == 4
+            var isVisibleStem = resultPalaces[8].stemUpper == 4
                             || resultPalaces[8].stemLower == 4
                             || resultPalaces[8].tianQingStem == 4;
-            var bPalstps = TianQinSecretStem == 7 ? resultPalaces[8].isTianQing : false;
-            var bSecstps = palaceSecretStem[8] == 7 | bPalstps;
-            isGrave8DingStruck = bTemstps | bSecstps;
-            isGrave8DingSameSecret = bTemstps & bSecstps;
-            isGrave8DingSameSecretTQ = bTemstps & bPalstps;
-            bTemstps = resultPalaces[8].stemUpper == 6
+            var isTianQinSecretStem = TianQinSecretStem == 7 ? resultPalaces[8].isTianQing : false;
+            var isSecretStem = palaceSecretStem[8] == 7 | isTianQinSecretStem;
+            isGrave8DingStruck = isVisibleStem | isSecretStem;
+            isGrave8DingSameSecret = isVisibleStem & isSecretStem;
+            isGrave8DingSameSecretTQ = isVisibleStem & isTianQinSecretStem;
+            isVisibleStem = resultPalaces[8].stemUpper == 6
                             || resultPalaces[8].stemLower == 6 
                             || resultPalaces[8].tianQingStem == 6;
-            bPalstps = TianQinSecretStem == 2 ? resultPalaces[8].isTianQing : false;
-            bSecstps = (palaceSecretStem[8] == 2 
-            | bPalstps);
-            isGrave8JiStruck = bTemstps | bSecstps;
-            isGrave8JiSameSecret = bTemstps & bSecstps;
-            isGrave8JiSameSecretTQ = bTemstps & bPalstps;
-            bTemstps = resultPalaces[8].stemUpper == 7
+            isTianQinSecretStem = TianQinSecretStem == 2 ? resultPalaces[8].isTianQing : false;
+            isSecretStem = (palaceSecretStem[8] == 2 
+            | isTianQinSecretStem);
+            isGrave8JiStruck = isVisibleStem | isSecretStem;
+            isGrave8JiSameSecret = isVisibleStem & isSecretStem;
+            isGrave8JiSameSecretTQ = isVisibleStem & isTianQinSecretStem;
+            isVisibleStem = resultPalaces[8].stemUpper == 7
                             || resultPalaces[8].stemLower == 7
                             || resultPalaces[8].tianQingStem == 7;
-            bPalstps = TianQinSecretStem == 3 ? resultPalaces[8].isTianQing : false;
-            bSecstps = (palaceSecretStem[8] == 3
-            | bPalstps);
-            isGrave8GengStruck = bTemstps | bSecstps;
-            isGrave8GengSameSecret = bTemstps & bSecstps;
-            isGrave8GengSameSecretTQ = bTemstps & bPalstps;
+            isTianQinSecretStem = TianQinSecretStem == 3 ? resultPalaces[8].isTianQing : false;
+            isSecretStem = (palaceSecretStem[8] == 3
+            | isTianQinSecretStem);
+            isGrave8GengStruck = isVisibleStem | isSecretStem;
+            isGrave8GengSameSecret = isVisibleStem & isSecretStem;
+            isGrave8GengSameSecretTQ = isVisibleStem & isTianQinSecretStem;
         }
         
         if (resultPalaces[2].tianQingStem == 2  // 乙
@@ -2194,22 +2195,22 @@ public class Home : ComponentBase
         || (TianQinSecretStem == 6 && resultPalaces[2].isTianQing))
         {
             isGrave2Struck = true;
-            var	bTemstps = resultPalaces[2].stemUpper == 2
+            var	isVisibleStem = resultPalaces[2].stemUpper == 2
                                 || resultPalaces[2].stemLower == 2
                                 || resultPalaces[2].tianQingStem == 2;
-            var bPalstps = TianQinSecretStem == 9 ? resultPalaces[2].isTianQing : false;
-            var bSecstps = palaceSecretStem[2] == 9 | bPalstps;
-            isGrave2YiStruck = bTemstps | bSecstps;
-            isGrave2YiSameSecret = bTemstps & bSecstps;
-            isGrave2YiSameSecretTQ = bTemstps & bPalstps;
-            bTemstps = resultPalaces[2].stemUpper == 10
+            var isTianQinSecretStem = TianQinSecretStem == 9 ? resultPalaces[2].isTianQing : false;
+            var isSecretStem = palaceSecretStem[2] == 9 | isTianQinSecretStem;
+            isGrave2YiStruck = isVisibleStem | isSecretStem;
+            isGrave2YiSameSecret = isVisibleStem & isSecretStem;
+            isGrave2YiSameSecretTQ = isVisibleStem & isTianQinSecretStem;
+            isVisibleStem = resultPalaces[2].stemUpper == 10
                             || resultPalaces[2].stemLower == 10 
                             || resultPalaces[2].tianQingStem == 10;
-            bPalstps = TianQinSecretStem == 6 ? resultPalaces[2].isTianQing : false;
-            bSecstps = palaceSecretStem[2] == 6 | bPalstps;
-            isGrave2GuiStruck = bTemstps | bSecstps;
-            isGrave2GuiSameSecret = bTemstps & bSecstps;
-            isGrave2GuiSameSecretTQ = bTemstps & bPalstps;
+            isTianQinSecretStem = TianQinSecretStem == 6 ? resultPalaces[2].isTianQing : false;
+            isSecretStem = palaceSecretStem[2] == 6 | isTianQinSecretStem;
+            isGrave2GuiStruck = isVisibleStem | isSecretStem;
+            isGrave2GuiSameSecret = isVisibleStem & isSecretStem;
+            isGrave2GuiSameSecretTQ = isVisibleStem & isTianQinSecretStem;
         }
         
         if (resultPalaces[6].tianQingStem == 2
@@ -2229,30 +2230,30 @@ public class Home : ComponentBase
         || (TianQinSecretStem == 1 && resultPalaces[6].isTianQing))
         {
             isGrave6Struck = true;
-            var bTemstps = resultPalaces[6].stemUpper == 2
+            var isVisibleStem = resultPalaces[6].stemUpper == 2
                             || resultPalaces[6].stemLower == 2
                             || resultPalaces[6].tianQingStem == 2;
-            var bPalstps = TianQinSecretStem == 9 ? resultPalaces[6].isTianQing : false;
-            var bSecstps = palaceSecretStem[6] == 9 | bPalstps;
-            isGrave6YiStruck = bTemstps | bSecstps;
-            isGrave6YiSameSecret = bTemstps & bSecstps;
-            isGrave6YiSameSecretTQ = bTemstps & bPalstps;
-            bTemstps = resultPalaces[6].stemUpper == 3
+            var isTianQinSecretStem = TianQinSecretStem == 9 ? resultPalaces[6].isTianQing : false;
+            var isSecretStem = palaceSecretStem[6] == 9 | isTianQinSecretStem;
+            isGrave6YiStruck = isVisibleStem | isSecretStem;
+            isGrave6YiSameSecret = isVisibleStem & isSecretStem;
+            isGrave6YiSameSecretTQ = isVisibleStem & isTianQinSecretStem;
+            isVisibleStem = resultPalaces[6].stemUpper == 3
                             || resultPalaces[6].stemLower == 3
                             || resultPalaces[6].tianQingStem == 3;
-            bPalstps = TianQinSecretStem == 8 ? resultPalaces[6].isTianQing : false;
-            bSecstps = palaceSecretStem[6] == 8 | bPalstps;
-            isGrave6BingStruck = bTemstps | bSecstps;
-            isGrave6BingSameSecret = bTemstps & bSecstps;
-            isGrave6BingSameSecretTQ = bTemstps & bPalstps;
-            bTemstps = resultPalaces[6].stemUpper == 5 
+            isTianQinSecretStem = TianQinSecretStem == 8 ? resultPalaces[6].isTianQing : false;
+            isSecretStem = palaceSecretStem[6] == 8 | isTianQinSecretStem;
+            isGrave6BingStruck = isVisibleStem | isSecretStem;
+            isGrave6BingSameSecret = isVisibleStem & isSecretStem;
+            isGrave6BingSameSecretTQ = isVisibleStem & isTianQinSecretStem;
+            isVisibleStem = resultPalaces[6].stemUpper == 5 
                             || resultPalaces[6].stemLower == 5
                             || resultPalaces[6].tianQingStem ==  5;
-            bPalstps = TianQinSecretStem == 1 ? resultPalaces[6].isTianQing : false;
-            bSecstps = palaceSecretStem[6] == 1 | bPalstps;
-            isGrave6WuStruck = bTemstps | bSecstps;
-            isGrave6WuSameSecret = bTemstps & bSecstps;
-            isGrave6WuSameSecretTQ = bTemstps & bPalstps;
+            isTianQinSecretStem = TianQinSecretStem == 1 ? resultPalaces[6].isTianQing : false;
+            isSecretStem = palaceSecretStem[6] == 1 | isTianQinSecretStem;
+            isGrave6WuStruck = isVisibleStem | isSecretStem;
+            isGrave6WuSameSecret = isVisibleStem & isSecretStem;
+            isGrave6WuSameSecretTQ = isVisibleStem & isTianQinSecretStem;
         }
         
         // Door and star graves only switch a label on. They take no part in the push-out logic.
@@ -2310,25 +2311,25 @@ public class Home : ComponentBase
         || (TianQinSecretStem == 5 && resultPalaces[4].isTianQing))
         {
             isPunish4Struck = true;
-            var bTemstps =  resultPalaces[4].stemUpper == 10
+            var isVisibleStem =  resultPalaces[4].stemUpper == 10
                           | resultPalaces[4].stemLower == 10 
                           | resultPalaces[4].tianQingStem == 10;
-            var bPalstps = TianQinSecretStem == 6 ? resultPalaces[4].isTianQing : false;
-            var bSecstps = (palaceSecretStem[4] == 6 
-            | bPalstps);
-            isPunish4GuiStruck = bTemstps | bSecstps;
-            isPunish4GuiSameSecret = bTemstps & bSecstps;
-            isPunish4GuiSameSecretTQ = bTemstps & bPalstps;
+            var isTianQinSecretStem = TianQinSecretStem == 6 ? resultPalaces[4].isTianQing : false;
+            var isSecretStem = (palaceSecretStem[4] == 6 
+            | isTianQinSecretStem);
+            isPunish4GuiStruck = isVisibleStem | isSecretStem;
+            isPunish4GuiSameSecret = isVisibleStem & isSecretStem;
+            isPunish4GuiSameSecretTQ = isVisibleStem & isTianQinSecretStem;
 
-            bTemstps =  resultPalaces[4].stemUpper == 9
+            isVisibleStem =  resultPalaces[4].stemUpper == 9
                             || resultPalaces[4].stemLower == 9 
                             || resultPalaces[4].tianQingStem == 9;
-            bPalstps = TianQinSecretStem == 5 ? resultPalaces[4].isTianQing : false;
-            bSecstps = (palaceSecretStem[4] == 5 
-            | bPalstps);
-            isPunish4RenStruck = bTemstps | bSecstps;
-            isPunish4RenSameSecret = bTemstps & bSecstps;
-            isPunish4RenSameSecretTQ = bTemstps & bPalstps;
+            isTianQinSecretStem = TianQinSecretStem == 5 ? resultPalaces[4].isTianQing : false;
+            isSecretStem = (palaceSecretStem[4] == 5 
+            | isTianQinSecretStem);
+            isPunish4RenStruck = isVisibleStem | isSecretStem;
+            isPunish4RenSameSecret = isVisibleStem & isSecretStem;
+            isPunish4RenSameSecretTQ = isVisibleStem & isTianQinSecretStem;
         }
 
         // Punish palace 3
@@ -2355,15 +2356,15 @@ public class Home : ComponentBase
         || (TianQinSecretStem == 3 && resultPalaces[8].isTianQing))
         {
             isPunish8Struck = true;
-            var bTemstps =  (resultPalaces[8].stemUpper == 7
+            var isVisibleStem =  (resultPalaces[8].stemUpper == 7
                         | resultPalaces[8].stemLower == 7
                         | resultPalaces[8].tianQingStem == 7);
-            var bPalstps =  TianQinSecretStem == 3 ? resultPalaces[8].isTianQing : false;
-            var bSecstps =  (palaceSecretStem[8] == 3
-                        | bPalstps);
-            isPunish8GengStruck = bTemstps | bSecstps;
-            isPunish8GengSameSecret = bTemstps & bSecstps;
-            isPunish8GengSameSecretTQ = bTemstps & bPalstps;
+            var isTianQinSecretStem =  TianQinSecretStem == 3 ? resultPalaces[8].isTianQing : false;
+            var isSecretStem =  (palaceSecretStem[8] == 3
+                        | isTianQinSecretStem);
+            isPunish8GengStruck = isVisibleStem | isSecretStem;
+            isPunish8GengSameSecret = isVisibleStem & isSecretStem;
+            isPunish8GengSameSecretTQ = isVisibleStem & isTianQinSecretStem;
         }
 
         if (resultPalaces[9].stemUpper == 8
@@ -2387,15 +2388,15 @@ public class Home : ComponentBase
         || (TianQinSecretStem == 2 && resultPalaces[2].isTianQing))
         {
             isPunish2Struck = true;
-            var bTemstps =  resultPalaces[2].stemUpper == 6
+            var isVisibleStem =  resultPalaces[2].stemUpper == 6
                             || resultPalaces[2].stemLower == 6
                             || resultPalaces[2].tianQingStem == 6;
-            var bPalstps = TianQinSecretStem == 2 ? resultPalaces[2].isTianQing : false;
-            var bSecstps = (palaceSecretStem[2] == 2
-            | bPalstps);
-            isPunish2JiStruck = bTemstps | bSecstps;
-            isPunish2JiSameSecret = bTemstps & bSecstps;
-            isPunish2JiSameSecretTQ = bTemstps & bPalstps;
+            var isTianQinSecretStem = TianQinSecretStem == 2 ? resultPalaces[2].isTianQing : false;
+            var isSecretStem = (palaceSecretStem[2] == 2
+            | isTianQinSecretStem);
+            isPunish2JiStruck = isVisibleStem | isSecretStem;
+            isPunish2JiSameSecret = isVisibleStem & isSecretStem;
+            isPunish2JiSameSecretTQ = isVisibleStem & isTianQinSecretStem;
         }
 
         // FU stem check, push out 天干
