@@ -1747,7 +1747,7 @@ public class Home : ComponentBase
                 emptyHorsePalace = 0;
 
         bool	isTianQing = false;
-        double 	TempMax = 0.0;
+        double 	bestScore = 0.0;
 
         // Find the yang or yin cycle
         bool	isYangCycle = false;
@@ -1777,7 +1777,7 @@ public class Home : ComponentBase
             // The palace ROI stays in force for the door, horse, god and star searches. It is
             // replaced only later in the loop.
             imageGQM.ROI = palaceSections[i];
-            TempMax = 0.0;
+            bestScore = 0.0;
 
             // Find each palace door
             for (int j = 1; j <= 9; j++)
@@ -1785,36 +1785,36 @@ public class Home : ComponentBase
                 // Door index 5 has no template and is never a candidate. Door indices therefore
                 // run 1 to 4 and 6 to 9.
                 if (j != 5)
-                    using (var resizedIcon = new Mat()) 
+                    using (var matchResult = new Mat()) 
                     {
                         // Perform Match
-                        CvInvoke.MatchTemplate(imageGQM, doorDictDict[j], resizedIcon, TemplateMatchingType.CcoeffNormed);
+                        CvInvoke.MatchTemplate(imageGQM, doorDictDict[j], matchResult, TemplateMatchingType.CcoeffNormed);
                         
                         double tempMin = 0.0, tempMax = 0.0;
                         Point minLoc = new Point();
                         Point maxLoc = new Point();
 
                         // Find the maximum value location
-                        CvInvoke.MinMaxLoc(resizedIcon, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
+                        CvInvoke.MinMaxLoc(matchResult, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
 
-                        if (tempMax > TempMax)
+                        if (tempMax > bestScore)
                         {
                             bestDoorIdx = j;
-                            TempMax = tempMax;
+                            bestScore = tempMax;
                         }
                     }
             }
 
-            using (var resizedIcon = new Mat())
+            using (var matchResult = new Mat())
             {
-                CvInvoke.MatchTemplate(imageGQM, horseUSym, resizedIcon, TemplateMatchingType.CcoeffNormed);
+                CvInvoke.MatchTemplate(imageGQM, horseUSym, matchResult, TemplateMatchingType.CcoeffNormed);
                 
                 double tempMin = 0.0, tempMax = 0.0;
                 Point minLoc = new Point();
                 Point maxLoc = new Point();
 
                 // Find the maximum value location
-                CvInvoke.MinMaxLoc(resizedIcon, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
+                CvInvoke.MinMaxLoc(matchResult, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
 
                 // The horse is accepted at 0.8 or above. When more than one palace matches,
                 // horsePalace keeps the last one.
@@ -1827,28 +1827,28 @@ public class Home : ComponentBase
 
             resultPalace.door = bestDoorIdx;
            
-            TempMax = 0.0;
+            bestScore = 0.0;
 
             // Find each palace god
             for (int j = 1; j <= 8; j++)
             {
                 
-                using (var resizedIcon = new Mat()) 
+                using (var matchResult = new Mat()) 
                 {
                     // Perform Match
-                    CvInvoke.MatchTemplate(imageGQM, godDictDict[j], resizedIcon, TemplateMatchingType.CcoeffNormed);
+                    CvInvoke.MatchTemplate(imageGQM, godDictDict[j], matchResult, TemplateMatchingType.CcoeffNormed);
                     
                     double tempMin = 0.0, tempMax = 0.0;
                     Point minLoc = new Point();
                     Point maxLoc = new Point();
 
                     // Find the maximum value location
-                    CvInvoke.MinMaxLoc(resizedIcon, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
+                    CvInvoke.MinMaxLoc(matchResult, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
 
-                    if (tempMax > TempMax)
+                    if (tempMax > bestScore)
                     {
                         bestGodIdx = j;
-                        TempMax = tempMax;
+                        bestScore = tempMax;
                     }
                 }
             }
@@ -1859,43 +1859,43 @@ public class Home : ComponentBase
             if (bestGodIdx == 1)
                 ZhiShiPalace = i;
 
-            TempMax = 0.0;
+            bestScore = 0.0;
 
             // Find each palace star
             for (int j = 1; j <= 9; j++)
                 if (j != 5)
-                    using (var resizedIcon = new Mat()) 
+                    using (var matchResult = new Mat()) 
                     {
                         // Perform Match
-                        CvInvoke.MatchTemplate(imageGQM, starDictDict[j], resizedIcon, TemplateMatchingType.CcoeffNormed);
+                        CvInvoke.MatchTemplate(imageGQM, starDictDict[j], matchResult, TemplateMatchingType.CcoeffNormed);
                         
                         double tempMin = 0.0, tempMax = 0.0;
                         Point minLoc = new Point();
                         Point maxLoc = new Point();
 
                         // Find the maximum value location
-                        CvInvoke.MinMaxLoc(resizedIcon, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
+                        CvInvoke.MinMaxLoc(matchResult, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
 
-                        if (tempMax > TempMax)
+                        if (tempMax > bestScore)
                         {
                             bestStarIdx = j;
-                            TempMax = tempMax;
+                            bestScore = tempMax;
                         }
                     }
 
             resultPalace.star = bestStarIdx;
 
             if (i == 2 || i == 4 || i == 6 || i == 8)
-                using (var resizedIcon = new Mat()) 
+                using (var matchResult = new Mat()) 
                 {
                     // This replaces the palace ROI with the corner horse box. Every later search
                     // in this pass sets its own ROI first, so the order is safe.
                     imageGQM.ROI = horse_locations[i];
-                    CvInvoke.MatchTemplate(imageGQM, emptyHorseUSym, resizedIcon, TemplateMatchingType.CcoeffNormed);
+                    CvInvoke.MatchTemplate(imageGQM, emptyHorseUSym, matchResult, TemplateMatchingType.CcoeffNormed);
                     double tempMin = 0.0, tempMax = 0.0;
                     Point minLoc = new Point();
                     Point maxLoc = new Point();
-                    CvInvoke.MinMaxLoc(resizedIcon, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
+                    CvInvoke.MinMaxLoc(matchResult, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
                     if (tempMax > 0.8)
                     {
                         emptyHorsePalace = i;
@@ -1907,16 +1907,16 @@ public class Home : ComponentBase
             // Tian Qin, star template 5, is looked for in its own sub-box with a stricter 0.9
             // threshold. If more than one palace matches, TianQinPalace keeps the last one.
             imageGQM.ROI = star_locationsShenSu[i];
-            using (var resizedIcon = new Mat()) 
+            using (var matchResult = new Mat()) 
             {
-                CvInvoke.MatchTemplate(imageGQM, starDictDict[5], resizedIcon, TemplateMatchingType.CcoeffNormed);
+                CvInvoke.MatchTemplate(imageGQM, starDictDict[5], matchResult, TemplateMatchingType.CcoeffNormed);
 
                 double tempMin = 0.0, tempMax = 0.0;
                 Point minLoc = new Point();
                 Point maxLoc = new Point();
 
                 // Find the maximum value location
-                CvInvoke.MinMaxLoc(resizedIcon, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
+                CvInvoke.MinMaxLoc(matchResult, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
 
                 if (tempMax > 0.9)
                 {
@@ -1926,7 +1926,7 @@ public class Home : ComponentBase
             }
             
             resultPalace.isTianQing = isTianQing;
-            TempMax = 0.0;
+            bestScore = 0.0;
 
             if (isTianQing)
             {
@@ -1935,24 +1935,24 @@ public class Home : ComponentBase
                 {
                     // Perform Match
                     using var imageTG = TianGanHr[j].Resize(0.4f, Inter.Cubic);
-                    using (var resizedIcon = new Mat()) 
+                    using (var matchResult = new Mat()) 
                     {
                         // The ROI is set again inside the loop. This is the only ROI the Tian Qin
                         // stem match reads.
                         imageGQM.ROI = star_locationsShenSu[i];
-                        CvInvoke.MatchTemplate(imageGQM, imageTG, resizedIcon, TemplateMatchingType.CcoeffNormed);
+                        CvInvoke.MatchTemplate(imageGQM, imageTG, matchResult, TemplateMatchingType.CcoeffNormed);
                         
                         double tempMin = 0.0, tempMax = 0.0;
                         Point minLoc = new Point();
                         Point maxLoc = new Point();
 
                         // Find the maximum value location
-                        CvInvoke.MinMaxLoc(resizedIcon, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
+                        CvInvoke.MinMaxLoc(matchResult, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
 
-                        if (tempMax > TempMax)
+                        if (tempMax > bestScore)
                         {
                             maxTQStem = j;
-                            TempMax = tempMax;
+                            bestScore = tempMax;
                         }
                     }
                 }
@@ -1965,7 +1965,7 @@ public class Home : ComponentBase
                 displayStrengthOnStem(i, isTianQin: true, isUpperStem: true, stemStrength(maxTQStem, i, isYangCycle));
             }
 
-            TempMax = 0.0;
+            bestScore = 0.0;
                 
             // The upper stem is matched in the box beside the door, and the lower stem in the box
             // beside the star.
@@ -1975,20 +1975,20 @@ public class Home : ComponentBase
             {
                 // Perform Match
                 using var imageTG = TianGanHr[j].Resize(0.4f, Inter.Cubic);
-                using (var resizedIcon = new Mat()) 
+                using (var matchResult = new Mat()) 
                 {
-                    CvInvoke.MatchTemplate(imageGQM, imageTG, resizedIcon, TemplateMatchingType.CcoeffNormed);
+                    CvInvoke.MatchTemplate(imageGQM, imageTG, matchResult, TemplateMatchingType.CcoeffNormed);
                     
                     double tempMin = 0.0, tempMax = 0.0;
                     Point minLoc = new Point();
                     Point maxLoc = new Point();
 
                     // Find the maximum value location
-                    CvInvoke.MinMaxLoc(resizedIcon, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
-                    if (tempMax > TempMax)
+                    CvInvoke.MinMaxLoc(matchResult, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
+                    if (tempMax > bestScore)
                     {
                         bestStemIdx = j;
-                        TempMax = tempMax;
+                        bestScore = tempMax;
                     }
                 }
             }
@@ -1997,7 +1997,7 @@ public class Home : ComponentBase
             displayBaziParamsOnStem(i, bestStemIdx, false);
             displayStrengthOnStem(i, isTianQin: false, isUpperStem: true, stemStrength(bestStemIdx, i, isYangCycle));
 
-            TempMax = 0.0;
+            bestScore = 0.0;
             
             imageGQM.ROI = star_locations[i];
 
@@ -2005,20 +2005,20 @@ public class Home : ComponentBase
             {
                 // Perform Match
                 using var imageTG = TianGanHr[j].Resize(0.4f, Inter.Cubic);
-                using (var resizedIcon = new Mat()) 
+                using (var matchResult = new Mat()) 
                 {
-                    CvInvoke.MatchTemplate(imageGQM, imageTG, resizedIcon, TemplateMatchingType.CcoeffNormed);
+                    CvInvoke.MatchTemplate(imageGQM, imageTG, matchResult, TemplateMatchingType.CcoeffNormed);
                     
                     double tempMin = 0.0, tempMax = 0.0;
                     Point minLoc = new Point();
                     Point maxLoc = new Point();
 
                     // Find the maximum value location
-                    CvInvoke.MinMaxLoc(resizedIcon, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
-                    if (tempMax > TempMax)
+                    CvInvoke.MinMaxLoc(matchResult, ref tempMin, ref tempMax, ref minLoc, ref maxLoc);
+                    if (tempMax > bestScore)
                     {
                         bestStemIdx2 = j;
-                        TempMax = tempMax;
+                        bestScore = tempMax;
                     }
                 }
             }
