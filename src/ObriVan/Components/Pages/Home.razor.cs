@@ -1514,15 +1514,15 @@ public class Home : ComponentBase
    /// </summary>
    private void calcZhiShiMen(byte[] detailsChart)
    {
-        using var matSimSuLiao = new Mat();
-        CvInvoke.Imdecode(detailsChart, ImreadModes.Color, matSimSuLiao);
+        using var matDetails = new Mat();
+        CvInvoke.Imdecode(detailsChart, ImreadModes.Color, matDetails);
 
-        Emgu.CV.Image<Bgr, Byte> imageSimSuLiao = new Emgu.CV.Image<Bgr, Byte>(matSimSuLiao);
+        Emgu.CV.Image<Bgr, Byte> imageDetails = new Emgu.CV.Image<Bgr, Byte>(matDetails);
 
         // This is a fixed crop into the details image. The text is read as a single line, so a
         // change in layout moves the crop off the name.
-        Rectangle simSuLiaoSection = new Rectangle(168, 188, 54, 22);
-        imageSimSuLiao.ROI = simSuLiaoSection;
+        Rectangle detailsSection = new Rectangle(168, 188, 54, 22);
+        imageDetails.ROI = detailsSection;
 
         string tessdataPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tessdata");
 
@@ -1531,7 +1531,7 @@ public class Home : ComponentBase
             ocrEngine.PageSegMode = Emgu.CV.OCR.PageSegMode.SingleLine;
 
             // Give the image to the engine (passing the 'ROI' variable here handles the cropping automatically)
-            ocrEngine.SetImage(imageSimSuLiao);
+            ocrEngine.SetImage(imageDetails);
             ocrEngine.Recognize();
             string text = ocrEngine.GetUTF8Text().Trim();
             
@@ -1583,63 +1583,63 @@ public class Home : ComponentBase
     /// </summary>
     private void calcQMDJ(byte[] QMDJChart)
     {
-        using var matTGQM = new Mat();
-        CvInvoke.Imdecode(QMDJChart, ImreadModes.Color, matTGQM);
+        using var matQMDJ = new Mat();
+        CvInvoke.Imdecode(QMDJChart, ImreadModes.Color, matQMDJ);
 
-        Emgu.CV.Image<Bgr, Byte> imageGQM = new Emgu.CV.Image<Bgr, Byte>(matTGQM);
+        Emgu.CV.Image<Bgr, Byte> imageQMDJ = new Emgu.CV.Image<Bgr, Byte>(matQMDJ);
 
         // These are palace boxes in Lo Shu layout, with fixed x and y offsets and a third of the
         // image on each side. The later ROIs are narrower sub-boxes for the stem glyphs.
         var palaceSections = new Dictionary<int, Rectangle>
         {
-            {1, new Rectangle(185, 406, imageGQM.Width / 3, imageGQM.Height / 3)},
-            {2, new Rectangle(367,   0, imageGQM.Width / 3, imageGQM.Height / 3)},
-            {3, new Rectangle(  0, 206, imageGQM.Width / 3, imageGQM.Height / 3)},
-            {4, new Rectangle(  0,   0, imageGQM.Width / 3, imageGQM.Height / 3)},
-            {5, new Rectangle(185, 206, imageGQM.Width / 3, imageGQM.Height / 3)},
-            {6, new Rectangle(367, 406, imageGQM.Width / 3, imageGQM.Height / 3)},
-            {7, new Rectangle(367, 206, imageGQM.Width / 3, imageGQM.Height / 3)},
-            {8, new Rectangle(  0, 406, imageGQM.Width / 3, imageGQM.Height / 3)},
-            {9, new Rectangle(185,   0, imageGQM.Width / 3, imageGQM.Height / 3)}
+            {1, new Rectangle(185, 406, imageQMDJ.Width / 3, imageQMDJ.Height / 3)},
+            {2, new Rectangle(367,   0, imageQMDJ.Width / 3, imageQMDJ.Height / 3)},
+            {3, new Rectangle(  0, 206, imageQMDJ.Width / 3, imageQMDJ.Height / 3)},
+            {4, new Rectangle(  0,   0, imageQMDJ.Width / 3, imageQMDJ.Height / 3)},
+            {5, new Rectangle(185, 206, imageQMDJ.Width / 3, imageQMDJ.Height / 3)},
+            {6, new Rectangle(367, 406, imageQMDJ.Width / 3, imageQMDJ.Height / 3)},
+            {7, new Rectangle(367, 206, imageQMDJ.Width / 3, imageQMDJ.Height / 3)},
+            {8, new Rectangle(  0, 406, imageQMDJ.Width / 3, imageQMDJ.Height / 3)},
+            {9, new Rectangle(185,   0, imageQMDJ.Width / 3, imageQMDJ.Height / 3)}
         };
 
         var doorTargets = new Dictionary<int, Rectangle>
         {
-            {1, new Rectangle(306, 406, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {2, new Rectangle(488,   0, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {3, new Rectangle(125, 206, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {4, new Rectangle(125,   0, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {5, new Rectangle(312, 206, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {6, new Rectangle(488, 406, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {7, new Rectangle(488, 206, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {8, new Rectangle(125, 406, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {9, new Rectangle(308,   0, imageGQM.Width / 9, imageGQM.Height / 9 * 2)}
+            {1, new Rectangle(306, 406, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {2, new Rectangle(488,   0, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {3, new Rectangle(125, 206, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {4, new Rectangle(125,   0, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {5, new Rectangle(312, 206, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {6, new Rectangle(488, 406, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {7, new Rectangle(488, 206, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {8, new Rectangle(125, 406, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {9, new Rectangle(308,   0, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)}
         };
 
         var star_locations = new Dictionary<int, Rectangle>
         {
-            {1, new Rectangle(308, 530, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {2, new Rectangle(488, 130, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {3, new Rectangle(125, 332, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {4, new Rectangle(125, 130, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {5, new Rectangle(312, 332, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {6, new Rectangle(488, 530, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {7, new Rectangle(488, 332, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {8, new Rectangle(125, 530, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {9, new Rectangle(312, 130, imageGQM.Width / 9, imageGQM.Height / 9 * 2)}
+            {1, new Rectangle(308, 530, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {2, new Rectangle(488, 130, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {3, new Rectangle(125, 332, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {4, new Rectangle(125, 130, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {5, new Rectangle(312, 332, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {6, new Rectangle(488, 530, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {7, new Rectangle(488, 332, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {8, new Rectangle(125, 530, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {9, new Rectangle(312, 130, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)}
         };
 
         var star_locationsShenSu = new Dictionary<int, Rectangle>
         {
-            {1, new Rectangle(184, 466, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {2, new Rectangle(366, 66, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {3, new Rectangle(  0, 263, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {4, new Rectangle(  0, 62, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {5, new Rectangle(310, 206, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {6, new Rectangle(365, 462, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {7, new Rectangle(366, 262, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {8, new Rectangle(0, 462, imageGQM.Width / 9, imageGQM.Height / 9 * 2)},
-            {9, new Rectangle(184, 60, imageGQM.Width / 9, imageGQM.Height / 9 * 2)}
+            {1, new Rectangle(184, 466, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {2, new Rectangle(366, 66, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {3, new Rectangle(  0, 263, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {4, new Rectangle(  0, 62, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {5, new Rectangle(310, 206, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {6, new Rectangle(365, 462, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {7, new Rectangle(366, 262, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {8, new Rectangle(0, 462, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
+            {9, new Rectangle(184, 60, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)}
         };
 
         // Only the four corner palaces have a horse-marker box, which is why the empty-horse check
@@ -1754,7 +1754,7 @@ public class Home : ComponentBase
         isYangCycle = false;
         // The OCR reads whether the chart is yang or yin. Any text not containing "Yang" is
         // treated as a yin cycle, and that includes empty OCR output.
-        imageGQM.ROI = YangYinRect;
+        imageQMDJ.ROI = YangYinRect;
 
         var tessdataPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tessdata");
 
@@ -1763,7 +1763,7 @@ public class Home : ComponentBase
             ocrEngine.PageSegMode = Emgu.CV.OCR.PageSegMode.SingleLine;
 
             // Give the image to the engine (passing the 'ROI' variable here handles the cropping automatically)
-            ocrEngine.SetImage(imageGQM);
+            ocrEngine.SetImage(imageQMDJ);
             ocrEngine.Recognize();
             string text = ocrEngine.GetUTF8Text().Trim();
             
@@ -1776,7 +1776,7 @@ public class Home : ComponentBase
 
             // The palace ROI stays in force for the door, horse, god and star searches. It is
             // replaced only later in the loop.
-            imageGQM.ROI = palaceSections[i];
+            imageQMDJ.ROI = palaceSections[i];
             bestScore = 0.0;
 
             // Find each palace door
@@ -1788,7 +1788,7 @@ public class Home : ComponentBase
                     using (var matchResult = new Mat()) 
                     {
                         // Perform Match
-                        CvInvoke.MatchTemplate(imageGQM, doorDictDict[j], matchResult, TemplateMatchingType.CcoeffNormed);
+                        CvInvoke.MatchTemplate(imageQMDJ, doorDictDict[j], matchResult, TemplateMatchingType.CcoeffNormed);
                         
                         double tempMin = 0.0, tempMax = 0.0;
                         Point minLoc = new Point();
@@ -1807,7 +1807,7 @@ public class Home : ComponentBase
 
             using (var matchResult = new Mat())
             {
-                CvInvoke.MatchTemplate(imageGQM, horseUSym, matchResult, TemplateMatchingType.CcoeffNormed);
+                CvInvoke.MatchTemplate(imageQMDJ, horseUSym, matchResult, TemplateMatchingType.CcoeffNormed);
                 
                 double tempMin = 0.0, tempMax = 0.0;
                 Point minLoc = new Point();
@@ -1836,7 +1836,7 @@ public class Home : ComponentBase
                 using (var matchResult = new Mat()) 
                 {
                     // Perform Match
-                    CvInvoke.MatchTemplate(imageGQM, godDictDict[j], matchResult, TemplateMatchingType.CcoeffNormed);
+                    CvInvoke.MatchTemplate(imageQMDJ, godDictDict[j], matchResult, TemplateMatchingType.CcoeffNormed);
                     
                     double tempMin = 0.0, tempMax = 0.0;
                     Point minLoc = new Point();
@@ -1867,7 +1867,7 @@ public class Home : ComponentBase
                     using (var matchResult = new Mat()) 
                     {
                         // Perform Match
-                        CvInvoke.MatchTemplate(imageGQM, starDictDict[j], matchResult, TemplateMatchingType.CcoeffNormed);
+                        CvInvoke.MatchTemplate(imageQMDJ, starDictDict[j], matchResult, TemplateMatchingType.CcoeffNormed);
                         
                         double tempMin = 0.0, tempMax = 0.0;
                         Point minLoc = new Point();
@@ -1890,8 +1890,8 @@ public class Home : ComponentBase
                 {
                     // This replaces the palace ROI with the corner horse box. Every later search
                     // in this pass sets its own ROI first, so the order is safe.
-                    imageGQM.ROI = horse_locations[i];
-                    CvInvoke.MatchTemplate(imageGQM, emptyHorseUSym, matchResult, TemplateMatchingType.CcoeffNormed);
+                    imageQMDJ.ROI = horse_locations[i];
+                    CvInvoke.MatchTemplate(imageQMDJ, emptyHorseUSym, matchResult, TemplateMatchingType.CcoeffNormed);
                     double tempMin = 0.0, tempMax = 0.0;
                     Point minLoc = new Point();
                     Point maxLoc = new Point();
@@ -1906,10 +1906,10 @@ public class Home : ComponentBase
             isTianQing = false;
             // Tian Qin, star template 5, is looked for in its own sub-box with a stricter 0.9
             // threshold. If more than one palace matches, TianQinPalace keeps the last one.
-            imageGQM.ROI = star_locationsShenSu[i];
+            imageQMDJ.ROI = star_locationsShenSu[i];
             using (var matchResult = new Mat()) 
             {
-                CvInvoke.MatchTemplate(imageGQM, starDictDict[5], matchResult, TemplateMatchingType.CcoeffNormed);
+                CvInvoke.MatchTemplate(imageQMDJ, starDictDict[5], matchResult, TemplateMatchingType.CcoeffNormed);
 
                 double tempMin = 0.0, tempMax = 0.0;
                 Point minLoc = new Point();
@@ -1939,8 +1939,8 @@ public class Home : ComponentBase
                     {
                         // The ROI is set again inside the loop. This is the only ROI the Tian Qin
                         // stem match reads.
-                        imageGQM.ROI = star_locationsShenSu[i];
-                        CvInvoke.MatchTemplate(imageGQM, imageTG, matchResult, TemplateMatchingType.CcoeffNormed);
+                        imageQMDJ.ROI = star_locationsShenSu[i];
+                        CvInvoke.MatchTemplate(imageQMDJ, imageTG, matchResult, TemplateMatchingType.CcoeffNormed);
                         
                         double tempMin = 0.0, tempMax = 0.0;
                         Point minLoc = new Point();
@@ -1969,7 +1969,7 @@ public class Home : ComponentBase
                 
             // The upper stem is matched in the box beside the door, and the lower stem in the box
             // beside the star.
-            imageGQM.ROI = doorTargets[i];
+            imageQMDJ.ROI = doorTargets[i];
             
             for (int j = 1; j <= 10; j++)
             {
@@ -1977,7 +1977,7 @@ public class Home : ComponentBase
                 using var imageTG = TianGanHr[j].Resize(0.4f, Inter.Cubic);
                 using (var matchResult = new Mat()) 
                 {
-                    CvInvoke.MatchTemplate(imageGQM, imageTG, matchResult, TemplateMatchingType.CcoeffNormed);
+                    CvInvoke.MatchTemplate(imageQMDJ, imageTG, matchResult, TemplateMatchingType.CcoeffNormed);
                     
                     double tempMin = 0.0, tempMax = 0.0;
                     Point minLoc = new Point();
@@ -1999,7 +1999,7 @@ public class Home : ComponentBase
 
             bestScore = 0.0;
             
-            imageGQM.ROI = star_locations[i];
+            imageQMDJ.ROI = star_locations[i];
 
             for (int j = 1; j <= 10; j++)
             {
@@ -2007,7 +2007,7 @@ public class Home : ComponentBase
                 using var imageTG = TianGanHr[j].Resize(0.4f, Inter.Cubic);
                 using (var matchResult = new Mat()) 
                 {
-                    CvInvoke.MatchTemplate(imageGQM, imageTG, matchResult, TemplateMatchingType.CcoeffNormed);
+                    CvInvoke.MatchTemplate(imageQMDJ, imageTG, matchResult, TemplateMatchingType.CcoeffNormed);
                     
                     double tempMin = 0.0, tempMax = 0.0;
                     Point minLoc = new Point();
