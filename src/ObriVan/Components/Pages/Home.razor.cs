@@ -3433,7 +3433,7 @@ public class Home : ComponentBase
         var zhiShiMenPalace = ZhiShiDoorPalace;
         // Starting secret stem, from 1 to 9. It is 0 when the hour stem is out of range, or when
         // it is 1 and jiaziHour was never set.
-        var zhiShiPalace = GetTranslatedSecretStem(baziParams.hourUpper);
+        var secretStem = GetTranslatedSecretStem(baziParams.hourUpper);
         var Pal5Palace = 5;
 
         // Nine steps fill nine palace keys. The keys are 1 to 9 only when the starting palace is
@@ -3449,11 +3449,11 @@ public class Home : ComponentBase
                     zhiShiMenPalace = 1;
                 if (Pal5Palace == 10)
                     Pal5Palace = 1;
-                if (zhiShiPalace == 10)
-                    zhiShiPalace = 1;
+                if (secretStem == 10)
+                    secretStem = 1;
                 // Yang example: duty-door palace 3 and hour stem 2 give a start stem of 9. The
                 // result is palace 3 = 9, 4 = 1, 5 = 2, 6 = 3, 7 = 4, 8 = 5, 9 = 6, 1 = 7, 2 = 8.
-                palaceSecretStem.Add((isZhiShiMenPalace ? Pal5Palace : zhiShiMenPalace),  zhiShiPalace);
+                palaceSecretStem.Add((isZhiShiMenPalace ? Pal5Palace : zhiShiMenPalace),  secretStem);
             }
             else
             { 
@@ -3464,23 +3464,23 @@ public class Home : ComponentBase
                 // The stem value wraps from 10 to 1 in both cycles, because the stem always steps
                 // upward while the palace direction depends on the cycle. For example, starting at
                 // stem 9, the values run 9, 1, 2, and so on.
-                if (zhiShiPalace == 10)
-                    zhiShiPalace = 1;
+                if (secretStem == 10)
+                    secretStem = 1;
                 // Yin example: duty-door palace 3 and a start stem of 9 give palace 3 = 9, 2 = 1,
                 // 1 = 2, 9 = 3, 8 = 4, and so on down to palace 4 = 8.
-                palaceSecretStem.Add((isZhiShiMenPalace ? Pal5Palace : zhiShiMenPalace),  zhiShiPalace);
+                palaceSecretStem.Add((isZhiShiMenPalace ? Pal5Palace : zhiShiMenPalace),  secretStem);
             }
             // Only the palace counters change direction between cycles. Both counters are stepped,
             // so the choice made by isZhiShiMenPalace can be read on every pass.
             if (isYangCycle)
             { 
-                zhiShiPalace++;
+                secretStem++;
                 zhiShiMenPalace++;
                 Pal5Palace++;
             }
             else
             { 
-                zhiShiPalace++;
+                secretStem++;
                 zhiShiMenPalace--;
                 Pal5Palace--;      
             }
@@ -3554,43 +3554,43 @@ public class Home : ComponentBase
     /// </summary>
     private int GetTranslatedSecretStem (int TianGan)
     {
-        int message = 0;
+        int secretStem = 0;
         switch (TianGan)
         {
             case 1:
                 // Stem 1 is resolved through jiaziHour, which only ever holds 5 to 10. The
                 // recursion therefore ends after one step. When jiaziHour is 0 the result is 0.
-                message = GetTranslatedSecretStem(baziParams.jiaziHour);
+                secretStem = GetTranslatedSecretStem(baziParams.jiaziHour);
                 break;
             case 2:
-                message = 9;
+                secretStem = 9;
                 break;
             case 3:
-                message = 8;
+                secretStem = 8;
                 break;
             case 4:
-                message = 7;
+                secretStem = 7;
                 break;
             case 5:
-                message = 1;
+                secretStem = 1;
                 break;
             case 6:
-                message = 2;
+                secretStem = 2;
                 break;
             case 7:
-                message = 3;
+                secretStem = 3;
                 break;
             case 8:
-                message = 4;
+                secretStem = 4;
                 break;
             case 9:
-                message = 5;
+                secretStem = 5;
                 break;
             case 10:
-                message = 6;
+                secretStem = 6;
                 break;
         }
-        return message;
+        return secretStem;
     }
     
 
