@@ -1716,23 +1716,20 @@ public class Home : ComponentBase
 
         string dictionaryPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Dictionary");
 
-        string filePathHorse = Path.Combine(dictionaryPath, $"horse.png");
+        string filePathHorse = Path.Combine(dictionaryPath, "horse.png");
         // These single-template files are loaded without an existence check. They must all be
         // present.
         var horseUSym = new Emgu.CV.Image<Bgr, Byte>(filePathHorse);
 
-        dictionaryPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Dictionary");
-        string filePathEmpty = Path.Combine(dictionaryPath, $"void.png");
+        string filePathEmpty = Path.Combine(dictionaryPath, "void.png");
         var emptyUSym = new Emgu.CV.Image<Bgr, Byte>(filePathEmpty);
 
-        dictionaryPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Dictionary");
-        string filePathEmptyHorse = Path.Combine(dictionaryPath, $"void_horse.png");
+        string filePathEmptyHorse = Path.Combine(dictionaryPath, "void_horse.png");
         var emptyHorseUSym = new Emgu.CV.Image<Bgr, Byte>(filePathEmptyHorse);
 
         var YangYinDict = new Dictionary<int, Image<Bgr, Byte>>();
-        string starDictYinYangPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Dictionary");
-        YangYinDict.Add(1, new Emgu.CV.Image<Bgr, Byte>(Path.Combine(starDictYinYangPath, $"yangcycle.png")));
-        YangYinDict.Add(2, new Emgu.CV.Image<Bgr, Byte>(Path.Combine(starDictYinYangPath, $"yincycle.png")));
+        YangYinDict.Add(1, new Emgu.CV.Image<Bgr, Byte>(Path.Combine(dictionaryPath, "yangcycle.png")));
+        YangYinDict.Add(2, new Emgu.CV.Image<Bgr, Byte>(Path.Combine(dictionaryPath, "yincycle.png")));
 
         var resultPalaces = new Dictionary<int, PalaceParameters>();
 
@@ -1751,7 +1748,6 @@ public class Home : ComponentBase
 
         // Find the yang or yin cycle
         bool	isYangCycle = false;
-        isYangCycle = false;
         // The OCR reads whether the chart is yang or yin. Any text not containing "Yang" is
         // treated as a yin cycle, and that includes empty OCR output.
         imageQMDJ.ROI = YangYinRect;
@@ -3602,7 +3598,7 @@ public class Home : ComponentBase
     private void ShowHourDayRect(bool jiaHr = false)
     {
         ShowRectOnHourDayPillar = true;
-        lblHourDayMessage = jiaHr.Equals(true)? "天显时格" : "七杀";
+        lblHourDayMessage = jiaHr ? "天显时格" : "七杀";
     }
 
     private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
