@@ -63,9 +63,7 @@ public class AutomationService(IConfiguration configuration)
         await page.SetViewportAsync(new ViewPortOptions { Width = 1200, Height = 2500 });
         await page.GoToAsync(configuration["ChartSiteUrl"]);
 
-        // -------------------------------------------------------
-        // STEP 1: LOCATE THE IFRAME
-        // -------------------------------------------------------
+        // Locate the iframe
         var iframeElement = await page.WaitForSelectorAsync("#blockrandom");
         // Selectors inside the chart live in the iframe's document, so all further queries go
         // through this frame rather than the page.
@@ -76,9 +74,7 @@ public class AutomationService(IConfiguration configuration)
             throw new Exception("Could not find the chart iFrame!");
         }
 
-        // -------------------------------------------------------
-        // STEP 2: FILL IN THE DATE & GENERATE CHART INSIDE IFRAME
-        // -------------------------------------------------------
+        // Fill in the date and generate the chart inside the iframe
         await iframe.SelectAsync("select[id='year']", year.ToString());
         // Values must match the option values of each select exactly, so month, day and minute are
         // passed unpadded.
@@ -94,9 +90,7 @@ public class AutomationService(IConfiguration configuration)
         // Wait 3 seconds for chart to generate
         await Task.Delay(3000);
 
-        // -------------------------------------------------------
-        // STEP 3: SCREENSHOT COORDINATES
-        // -------------------------------------------------------
+        // Screenshot coordinates
         var frameBody = await iframe.QuerySelectorAsync("body");
         if (frameBody != null)
         {

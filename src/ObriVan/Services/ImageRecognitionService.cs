@@ -35,7 +35,6 @@ public class ImageRecognitionService
         // depend on the image.
         CvInvoke.Imdecode(imageBytes, ImreadModes.ColorRgb, matImage);
 
-        // In MVP, we just return a string.
         return "Analysis Complete: Result found at X,Y";
     }
 }
