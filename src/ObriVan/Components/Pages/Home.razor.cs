@@ -314,7 +314,7 @@ public class Home : ComponentBase
     /// These values are derived during a run and reset to 0 at its start. TianQinSecretStem is set
     /// in DisplaySecretStems and read by every grave and punishment check after it.
     /// </summary>
-    private int ZhiShiPalace = 0, ZhiFuStar = 0, ZhiShiDoor = 0, ZhiShiDoorPalace = 0, TianQinPalace = 0, TianQinSecretStem = 0;
+    private int ZhiFuPalace = 0, ZhiFuStar = 0, ZhiShiDoor = 0, ZhiShiDoorPalace = 0, TianQinPalace = 0, TianQinSecretStem = 0;
 
     private const string PickerRowStyle = "display: flex !important; flex-direction: row !important; flex-wrap: nowrap; gap: 20px;";
     private const string PickerFieldStyle = "display: flex !important; align-items: center !important; gap: 8px;";
@@ -865,7 +865,7 @@ public class Home : ComponentBase
     /// </summary>
     private void resetLabels()
     {
-        ZhiShiPalace = 0;
+        ZhiFuPalace = 0;
         ZhiFuStar = 0;
         ZhiShiDoor = 0;
         ZhiShiDoorPalace = 0;
@@ -1850,10 +1850,10 @@ public class Home : ComponentBase
             }
 
             resultPalace.god = bestGodIdx;
-            // God 1 marks ZhiShiPalace, whose star then becomes ZhiFuStar. If no palace matched
-            // god 1, ZhiShiPalace remains 0 and the lookup at that key fails.
+            // God 1 marks ZhiFuPalace, whose star then becomes ZhiFuStar. If no palace matched
+            // god 1, ZhiFuPalace remains 0 and the lookup at that key fails.
             if (bestGodIdx == 1)
-                ZhiShiPalace = i;
+                ZhiFuPalace = i;
 
             bestScore = 0.0;
 
@@ -2025,8 +2025,8 @@ public class Home : ComponentBase
             resultPalaces.Add(i, resultPalace);
         }
         
-        // ZhiShiPalace must have been set by a god-1 match. Index 0 is not a key in resultPalaces.
-        ZhiFuStar = resultPalaces[ZhiShiPalace].star;
+        // ZhiFuPalace must have been set by a god-1 match. Index 0 is not a key in resultPalaces.
+        ZhiFuStar = resultPalaces[ZhiFuPalace].star;
         
         // This must run after all nine palaces are read: it needs every door, the lower stems and
         // jiaziHour. The grave and punishment checks below read palaceSecretStem at keys 2, 3, 4,
