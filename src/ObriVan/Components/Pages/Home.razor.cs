@@ -1629,7 +1629,7 @@ public class Home : ComponentBase
             {9, new Rectangle(312, 130, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)}
         };
 
-        var star_locationsShenSu = new Dictionary<int, Rectangle>
+        var star_locationsTianQin = new Dictionary<int, Rectangle>
         {
             {1, new Rectangle(184, 466, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
             {2, new Rectangle(366, 66, imageQMDJ.Width / 9, imageQMDJ.Height / 9 * 2)},
@@ -1902,7 +1902,7 @@ public class Home : ComponentBase
             isTianQing = false;
             // Tian Qin, star template 5, is looked for in its own sub-box with a stricter 0.9
             // threshold. If more than one palace matches, TianQinPalace keeps the last one.
-            imageQMDJ.ROI = star_locationsShenSu[i];
+            imageQMDJ.ROI = star_locationsTianQin[i];
             using (var matchResult = new Mat()) 
             {
                 CvInvoke.MatchTemplate(imageQMDJ, starDictDict[5], matchResult, TemplateMatchingType.CcoeffNormed);
@@ -1935,7 +1935,7 @@ public class Home : ComponentBase
                     {
                         // The ROI is set again inside the loop. This is the only ROI the Tian Qin
                         // stem match reads.
-                        imageQMDJ.ROI = star_locationsShenSu[i];
+                        imageQMDJ.ROI = star_locationsTianQin[i];
                         CvInvoke.MatchTemplate(imageQMDJ, imageTG, matchResult, TemplateMatchingType.CcoeffNormed);
                         
                         double tempMin = 0.0, tempMax = 0.0;
